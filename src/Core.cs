@@ -5,6 +5,8 @@ using UnityEngine;
 using UnityEngine.Scripting;
 using UnityEngine.SceneManagement;
 
+[assembly: MelonInfo(typeof(LitePerf.Core), "LitePerf", "1.0.0", null)]
+
 namespace LitePerf;
 
 // Performance tweaks. Every change has a toggle in the Bonelab mod menu + settings
