@@ -115,7 +115,6 @@ public class Core : MelonMod
         try
         {
             GarbageCollector.GCMode = GarbageCollector.Mode.Enabled;
-            // 2,000,000 ns equals a 2 ms slice per frame.
             GarbageCollector.incrementalTimeSliceNanoseconds = 2000000; // 2ms GC slice per frame
         }
         catch (System.Exception e)
